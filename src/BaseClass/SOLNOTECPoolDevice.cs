@@ -1,0 +1,9 @@
+using SOLNOTEC.BaseClass.EntityModel;
+
+namespace SOLNOTEC.BaseClass
+{
+    public class SOLNOTECPoolDevice : SOLNOTECBaseDevice
+    {
+        public SOLNOTECPoolDevice() => Capabilities.pool = new SOLNOTECPool();
+    }
+}

@@ -1,0 +1,9 @@
+using SOLNOTEC.BaseClass.EntityModel;
+
+namespace SOLNOTEC.BaseClass
+{
+    public class SOLNOTECPoolPartDevice : SOLNOTECBaseDevice
+    {
+        public SOLNOTECPoolPartDevice() => Capabilities.poolPart = new SOLNOTECPoolPart();
+    }
+}
