@@ -136,6 +136,7 @@ namespace SOLNOTEC.Tests
 
             Assert.Equal(handled, controller.handled);
             Assert.Equal(parts, devices(omni).Length);
+            Assert.False(omni.isLinked);
         }
     }
 }

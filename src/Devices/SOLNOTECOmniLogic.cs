@@ -278,8 +278,9 @@ namespace SOLNOTEC.Devices
             Queue?.Dispose();                                                             // stop the command queue so it can't call through from here
             Queue = null;
 
-            // isOnline is cleared here, but availability of parts is not changed and no update is
-            // raised.
+            // isLinked and isOnline are cleared here, but availability of parts is not changed and
+            // no update is raised.
+            isLinked = false;                                                             // no socket, polling or queue is left
             isOnline = false;                                                             // not linked and not online - definitively (no event)
         }
 

@@ -6,10 +6,10 @@ namespace SOLNOTEC.BaseClass.EntityModel
     public class SOLNOTECWebConfigurable
     {
         /// <summary>
-        /// Defaults to true while url starts empty, so a new instance claims a URL before one is
+        /// Defaults to false while url starts empty, so a new instance claims no URL before one is
         /// assigned.
         /// </summary>
-        private bool hasUrlprop = true;
+        private bool hasUrlprop = false;
         private string urlprop = string.Empty;
 
         public SOLNOTECWebConfigurable() { }
