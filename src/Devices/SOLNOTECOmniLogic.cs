@@ -142,7 +142,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke("Dispose: " + Address);
 
             // Dispose only unlinks. The device tree, Config and Telemetry are kept.
-            Link();                                                                       // unlink without posting change to the client's delegate
+            Unlink();                                                                     // unlink without posting change to the client's delegate
         }
 
         /// <summary>
@@ -214,7 +214,7 @@ namespace SOLNOTEC.Devices
 
                 // Relinking always tears down the previous UDP socket, poll and queue, so one
                 // instance never holds two links.
-                Link();                                                                 // de-link (if linked) first and also kill external UDP and polling
+                Unlink();                                                               // de-link (if linked) first and also kill external UDP and polling
 
                 Address = address.Trim();                                               // set the public property
                 // A zero or negative port falls back to 10444.
@@ -263,7 +263,7 @@ namespace SOLNOTEC.Devices
             return false;
         }
 
-        private void Link()                                                               // de-link in preparation to start afresh
+        private void Unlink()                                                             // de-link in preparation to start afresh
         {
             onConsole?.Invoke("DeLink: " + Address);
 
