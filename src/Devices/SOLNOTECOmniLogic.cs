@@ -125,7 +125,7 @@ namespace SOLNOTEC.Devices
         /// The start is random in 1..65535. It is incremented under _messageLock for each attempt,
         /// so every retry has a distinct number and replies can be matched to it.
         /// </summary>
-        private int _keepAlive = new Random().Next(1, 0x10000);                           // generator for UDP message numbers
+        private int _messageNumber = new Random().Next(1, 0x10000);                       // generator for UDP message numbers
 
         public SOLNOTECUdp Udp;                                                              // the device's UDP object
         public SOLNOTECPolling Polling;                                                      // the device's polling
@@ -315,7 +315,7 @@ namespace SOLNOTEC.Devices
                 uint id;
 
                 lock(_messageLock)
-                    id = (uint)++_keepAlive;                                              // assign a new message number
+                    id = (uint)++_messageNumber;                                          // assign a new message number
 
                 _gotReply.Reset();
 
