@@ -886,14 +886,14 @@ namespace SOLNOTEC.Devices
         #endregion
         #region Builders                                                                  // all the different kinds of builders assemble parts into a single device
 
-        private SOLNOTECPoolPartDevice buildDevice(string did, string name,                     // ID, name
+        private SOLNOTECPoolPartDevice buildDevice(string id, string name,                      // ID, name
             SOLNOTECPoolPartPartType type,                                                   // part type
             Dictionary<string, SOLNOTECBaseDevice> registry)                                   // the old one too
         {
             // A registry entry is reused only if it is a pool-part device with the same ID.
             // Otherwise a new one is created.
-            if (!(registry.TryGetValue(did, out var dev1) && dev1 is SOLNOTECPoolPartDevice dev))
-                dev = new SOLNOTECPoolPartDevice { ID = did, Manufacturer = "Hayward", Model = "OmniLogic" };
+            if (!(registry.TryGetValue(id, out var existing) && existing is SOLNOTECPoolPartDevice dev))
+                dev = new SOLNOTECPoolPartDevice { ID = id, Manufacturer = "Hayward", Model = "OmniLogic" };
 
             dev.Name = name;
             // New parts start with the controller's current availability, or available if there is
@@ -908,7 +908,7 @@ namespace SOLNOTEC.Devices
         }
 
         private SOLNOTECBaseDevice buildPool(XmlElement poolBodyOfWater,                     // the XML construction of the Body of Water from the configuration
-            Dictionary<string, SOLNOTECBaseDevice> registry, Dictionary<string, SOLNOTECBaseDevice> oldYet)
+            Dictionary<string, SOLNOTECBaseDevice> registry, Dictionary<string, SOLNOTECBaseDevice> old)
         {
             var id = Int(poolBodyOfWater, "SystemId", 0);                                       // Pool ID
 
@@ -930,25 +930,25 @@ namespace SOLNOTEC.Devices
             var newParts = new List<SOLNOTECBaseDevice>();                                     // collate all the child objects 
 
             foreach (var p in children(poolBodyOfWater, "FilterPump"))                      // all filter pumps
-                newParts.Add(buildFilterPump(id, name, p, oldYet));
+                newParts.Add(buildFilterPump(id, name, p, old));
 
             foreach (var t in children(poolBodyOfWater, "Thermostat"))                      // all pool/spa heaters
-                newParts.Add(buildHeater(id, name, t, oldYet));
+                newParts.Add(buildHeater(id, name, t, old));
 
             foreach (var l in children(poolBodyOfWater, "ColorLogicLightShow"))             // all lights
-                newParts.Add(buildLightShow(id, l, oldYet));
+                newParts.Add(buildLightShow(id, l, old));
 
             foreach (var r in children(poolBodyOfWater, "Relay"))                           // all relays/valve actuators
-                newParts.Add(buildRelay(id, r, oldYet));
+                newParts.Add(buildRelay(id, r, old));
 
             foreach (var p in children(poolBodyOfWater, "SinglePump"))                      // all single pumps
-                newParts.Add(buildPump(id, p, oldYet));
+                newParts.Add(buildPump(id, p, old));
 
             foreach (var s in children(poolBodyOfWater, "Sensor"))                          // all sensors
-                newParts.Add(buildSensor(s, oldYet));
+                newParts.Add(buildSensor(s, old));
 
             foreach (var w in children(poolBodyOfWater, "BOWS"))                            // the water of the pool
-                newParts.Add(buildPoolSensor(w, oldYet));
+                newParts.Add(buildPoolSensor(w, old));
 
             dp.parts = newParts;                                                          // NO sections YET
 
@@ -963,9 +963,9 @@ namespace SOLNOTEC.Devices
             var isVS = Text(element, "PumpType") == "VS";                                   // is it a variable speed filter?
 
             var dev = buildDevice($"filter{id}", systemName + " Filter Pump", SOLNOTECPoolPartPartType.FilterPump, registry);
-            var bdf = dev.Capabilities.poolPart;                                            // get the filter pump equipment part capability block
+            var part = dev.Capabilities.poolPart;                                           // get the filter pump equipment part capability block
 
-            var power = bdf.addValue("feature-on-off", SOLNOTECPoolValueKind.OnOff, SOLNOTECPoolPartRenderHint.OnOff, null, true);
+            var power = part.addValue("feature-on-off", SOLNOTECPoolValueKind.OnOff, SOLNOTECPoolPartRenderHint.OnOff, null, true);
             // systemId is the pool's id and id is this part's id, matching SetEquipment's
             // EquipmentID/SystemID order.
             power.onSetOn = on => { SetEquipment(systemId, id, on ? 1 : 0); }; // set-active
@@ -974,7 +974,7 @@ namespace SOLNOTEC.Devices
 
             if (isVS)
             {
-                vsSpeed = bdf.addValue("speed", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.Slider, "feature-on-off", true); // Variable Speed Filter Pump percentage slider
+                vsSpeed = part.addValue("speed", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.Slider, "feature-on-off", true); // Variable Speed Filter Pump percentage slider
                 vsSpeed.units = "percent";
                 // Range defaults to 18-100 percent when the configuration omits the limits.
                 vsSpeed.range = new SOLNOTEC.BaseClass.SOLNOTECRange { min = Int(element, "VspMinPercent", 18), max = Int(element, "VspMaxPercent", 100), step = 1 };
@@ -1010,19 +1010,19 @@ namespace SOLNOTEC.Devices
                 : new List<string> { "Off", "Heat", "Solar", "Heat and Solar" };
 
             var dev = buildDevice($"heater{id}", systemName + " Heater", SOLNOTECPoolPartPartType.Heater, registry);
-            var bh = dev.Capabilities.poolPart;                                             // get the heater equipment part capability block
+            var part = dev.Capabilities.poolPart;                                           // get the heater equipment part capability block
 
-            var setpoint = bh.addValue("setpoint", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.SetpointTarget, null, true);
+            var setpoint = part.addValue("setpoint", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.SetpointTarget, null, true);
             setpoint.units = "fahrenheit";
             setpoint.range = new SOLNOTEC.BaseClass.SOLNOTECRange { min = Int(element, "MinSetpoint", 65), max = Int(element, "MaxSetpoint", 104), step = 1 };
             setpoint.onSetNumber = t => SetHeaterSetpoint(systemId, id, (int) t);
 
-            var actual = bh.addValue("temperature", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.SetpointActual, "setpoint", false);
+            var actual = part.addValue("temperature", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.SetpointActual, "setpoint", false);
             actual.units = "fahrenheit";
 
-            var status = bh.addValue("heater-state", SOLNOTECPoolValueKind.Text, SOLNOTECPoolPartRenderHint.Status, "setpoint", false);
+            var status = part.addValue("heater-state", SOLNOTECPoolValueKind.Text, SOLNOTECPoolPartRenderHint.Status, "setpoint", false);
 
-            var mode = bh.addValue("heater-mode", SOLNOTECPoolValueKind.Text, SOLNOTECPoolPartRenderHint.Slider, null, true);
+            var mode = part.addValue("heater-mode", SOLNOTECPoolValueKind.Text, SOLNOTECPoolPartRenderHint.Slider, null, true);
             mode.available = modes;
             mode.onSetText = m => {
                 var index = modes.IndexOf(m);
@@ -1061,16 +1061,16 @@ namespace SOLNOTEC.Devices
             var variableSpeed = Text(element, "Type") == "VSP";                                        // if this is a variable speed pump we need the extra properties
 
             var dev = buildDevice($"pump{id}", Text(element, "Name") ?? $"Pump {id}", SOLNOTECPoolPartPartType.OtherPump, registry);
-            var bdf = dev.Capabilities.poolPart;                                                       // get the pump capability block
+            var part = dev.Capabilities.poolPart;                                                      // get the pump capability block
 
-            var power = bdf.addValue("feature-on-off", SOLNOTECPoolValueKind.OnOff, SOLNOTECPoolPartRenderHint.OnOff, null, true);
+            var power = part.addValue("feature-on-off", SOLNOTECPoolValueKind.OnOff, SOLNOTECPoolPartRenderHint.OnOff, null, true);
             power.onSetOn = on => { SetEquipment(systemId, id, on ? 1 : 0); }; // set-active
 
             SOLNOTECPoolPartValue vsSpeed = null;                                                              // set up for VSP options
 
             if (variableSpeed)
             {
-                vsSpeed = bdf.addValue("speed", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.Slider, "feature-on-off", true); //  percentage slider
+                vsSpeed = part.addValue("speed", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.Slider, "feature-on-off", true); //  percentage slider
                 vsSpeed.units = "percent";
                 vsSpeed.range = new SOLNOTEC.BaseClass.SOLNOTECRange { min = Int(element, "VspMinPercent", 18), max = Int(element, "VspMaxPercent", 100), step = 1 };
                 // Pump speed is sent as the equipment value, 0-100, through SetEquipment rather
@@ -1122,16 +1122,16 @@ namespace SOLNOTEC.Devices
             var shows = showsFor(element);                                                  // the shows this kind of light offers
 
             var dev = buildDevice($"light{id}", Text(element, "Name") ?? $"Light {id}", SOLNOTECPoolPartPartType.PoolLights, registry);
-            var bdf = dev.Capabilities.poolPart;                                            // get the lights equipment part capability block
+            var part = dev.Capabilities.poolPart;                                           // get the lights equipment part capability block
 
-            var power = bdf.addValue("feature-on-off", SOLNOTECPoolValueKind.OnOff, SOLNOTECPoolPartRenderHint.OnOff, null, true);
+            var power = part.addValue("feature-on-off", SOLNOTECPoolValueKind.OnOff, SOLNOTECPoolPartRenderHint.OnOff, null, true);
             power.onSetOn = on => { SetEquipment(systemId, id, on ? 1 : 0); }; // set-active  
 
             SOLNOTECPoolPartValue show = null;                                                 // the current show, if the shows are known
 
             if (shows != null)
             {
-                show = bdf.addValue("show", SOLNOTECPoolValueKind.Text, SOLNOTECPoolPartRenderHint.Slider, "feature-on-off", true);
+                show = part.addValue("show", SOLNOTECPoolValueKind.Text, SOLNOTECPoolPartRenderHint.Slider, "feature-on-off", true);
                 show.available = shows.ToList();
                 show.onSetText = option => {
                     // The position in the show array is sent, not the show number. In
@@ -1182,10 +1182,10 @@ namespace SOLNOTEC.Devices
             var id = Int(element, "SystemId", 0);                                           // as a unique ID
 
             var dev = buildDevice($"pooltemp{id}", Text(element, "Name") ?? "Pool Sensor", SOLNOTECPoolPartPartType.Sensor, registry); // and a name
-            var bsa = dev.Capabilities.poolPart;                                            // get the sensor equipment part capability block
+            var part = dev.Capabilities.poolPart;                                           // get the sensor equipment part capability block
 
-            var temperature = bsa.addValue("waterTemp", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.Status, null, false);
-            var flow = bsa.addValue("waterFlow", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.Status, null, false);
+            var temperature = part.addValue("waterTemp", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.Status, null, false);
+            var flow = part.addValue("waterFlow", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.Status, null, false);
 
             onceOnlyPolling[dev.ID] = () => {
                 var t = telemetryFor("BOWS", id);                                         // match the configuration to the telemetry
@@ -1204,9 +1204,9 @@ namespace SOLNOTEC.Devices
         private SOLNOTECBaseDevice buildAirSensor(XmlElement element, Dictionary<string, SOLNOTECBaseDevice> registry)
         {
             var dev = buildDevice("airtemp0", "Air Sensor", SOLNOTECPoolPartPartType.AirTemperature, registry);
-            var bsa = dev.Capabilities.poolPart;                                            // get the sensor equipment part capability block
+            var part = dev.Capabilities.poolPart;                                           // get the sensor equipment part capability block
 
-            var v = bsa.addValue("temperature", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.Status, null, false);
+            var v = part.addValue("temperature", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.Status, null, false);
             v.units = "fahrenheit";
 
             // The air sensor is a single fixed ID, "airtemp0", read from MSPSystem's airTemp.
