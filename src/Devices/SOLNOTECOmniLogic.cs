@@ -846,20 +846,20 @@ namespace SOLNOTEC.Devices
         private string deviceSignatures()                                            // a signature of the entire device tree
         {
             var ctrl = Controller.Capabilities.poolController;                            
-            var all = ctrl.parts
+            var devices = ctrl.parts
                 .Concat(ctrl.pools)
                 .Concat(ctrl.pools.SelectMany(p => p.Capabilities.pool.parts));      // pool parts also catered for..
             
             // Each value contributes its availability and JSON form, so any value or availability
             // change alters the signature.
-            var pdSignature = string.Join(";", all.ToArray().Select(e => partSignatures(e)));   // devices signature includes all part values
+            var pdSignature = string.Join(";", devices.Select(partSignatures));                 // devices signature includes all part values
             return $"{Controller.isAvailable} {Controller.Name} : {pdSignature}";                                   // model has available, name and parts
         }
 
         private static String partSignatures(SOLNOTECBaseDevice dev)                         
         {
             var pp = dev.Capabilities.poolPart;                                           // this is a PoolPart device?
-            return pp != null ? string.Join(";", pp.values.ToArray().Select(v => $"{v.isAvailable}-{v.toJson()}")) : string.Empty;    // signature is all parts and their values
+            return pp != null ? string.Join(";", pp.values.Select(v => $"{v.isAvailable}-{v.toJson()}")) : string.Empty;              // signature is all parts and their values
         }
 
         private void UpdateAvailable(bool b)                                               // signal some update to the model
