@@ -304,7 +304,7 @@ namespace SOLNOTEC.Devices
             var content = requestXml(name, parameters);                                   // build the body content XML
             
             lock(_messageLock)        
-                _answerType = (uint) (answer ?(type==mConfig ? mConfigAnswer : mTelemetryAnswer) : mAck);   // the message we expect to see in response, if answering
+                _answerType = answer ? (type==mConfig ? mConfigAnswer : mTelemetryAnswer) : mAck;           // the message we expect to see in response, if answering
 
             // Reset once before the retry loop, not per attempt. An answer that arrives after the
             // acknowledgement of any attempt still releases the wait.
@@ -977,7 +977,7 @@ namespace SOLNOTEC.Devices
                 vsSpeed = part.addValue("speed", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.Slider, "feature-on-off", true); // Variable Speed Filter Pump percentage slider
                 vsSpeed.units = "percent";
                 // Range defaults to 18-100 percent when the configuration omits the limits.
-                vsSpeed.range = new SOLNOTEC.BaseClass.SOLNOTECRange { min = Int(element, "VspMinPercent", 18), max = Int(element, "VspMaxPercent", 100), step = 1 };
+                vsSpeed.range = new SOLNOTECRange { min = Int(element, "VspMinPercent", 18), max = Int(element, "VspMaxPercent", 100), step = 1 };
                 vsSpeed.onSetNumber = speed => SetFilterSpeed(systemId, id, (int) speed);
             }
 
@@ -1014,7 +1014,7 @@ namespace SOLNOTEC.Devices
 
             var setpoint = part.addValue("setpoint", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.SetpointTarget, null, true);
             setpoint.units = "fahrenheit";
-            setpoint.range = new SOLNOTEC.BaseClass.SOLNOTECRange { min = Int(element, "MinSetpoint", 65), max = Int(element, "MaxSetpoint", 104), step = 1 };
+            setpoint.range = new SOLNOTECRange { min = Int(element, "MinSetpoint", 65), max = Int(element, "MaxSetpoint", 104), step = 1 };
             setpoint.onSetNumber = t => SetHeaterSetpoint(systemId, id, (int) t);
 
             var actual = part.addValue("temperature", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.SetpointActual, "setpoint", false);
@@ -1072,7 +1072,7 @@ namespace SOLNOTEC.Devices
             {
                 vsSpeed = part.addValue("speed", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.Slider, "feature-on-off", true); //  percentage slider
                 vsSpeed.units = "percent";
-                vsSpeed.range = new SOLNOTEC.BaseClass.SOLNOTECRange { min = Int(element, "VspMinPercent", 18), max = Int(element, "VspMaxPercent", 100), step = 1 };
+                vsSpeed.range = new SOLNOTECRange { min = Int(element, "VspMinPercent", 18), max = Int(element, "VspMaxPercent", 100), step = 1 };
                 // Pump speed is sent as the equipment value, 0-100, through SetEquipment rather
                 // than the filter-speed command.
                 vsSpeed.onSetNumber = speed => SetEquipment(systemId, id, (int)speed);
