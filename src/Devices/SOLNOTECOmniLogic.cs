@@ -334,7 +334,7 @@ namespace SOLNOTEC.Devices
                         return;
                     }
 
-                    if (_gotAnswer.WaitOne(10*1000))                                      // wait up to ten seconds for the answer
+                    if (_gotAnswer.WaitOne(answerSeconds * 1000))                         // wait up to ten seconds for the answer
                     {
                         ProcessResult(true);
                         return;
@@ -508,7 +508,7 @@ namespace SOLNOTEC.Devices
 
                 // Plain acknowledgements (type 0 or MSP Ack) are recorded for the waiting Command
                 // and never acknowledged back. Acking an ack would start an endless exchange.
-                if (packetType == 0 || packetType == mMspAck)                                  // the OmniLogic is just acknowledging this request so record but otherwise ignore (no ack-for-acks)
+                if (packetType == mAck || packetType == mMspAck)                               // the OmniLogic is just acknowledging this request so record but otherwise ignore (no ack-for-acks)
                 {
                     _messageReceived = request;
                     _gotReply.Set();
