@@ -798,30 +798,28 @@ namespace SOLNOTEC.Devices
                 foreach (var p in children(system, "BOW"))                               // for each of the Controller's bodies of water..
                     newPools.Add(buildPool(p, registry, old));                            // add the pool
 
-                {
-                    var newParts = new List<SOLNOTECBaseDevice>                          // build the collection of Controller.parts
+                var newParts = new List<SOLNOTECBaseDevice>                              // build the collection of Controller.parts
                 {
                     buildAirSensor(system, old)                                         // the Controller's air temperature sensor always exists
                 };
 
-                    foreach (var o in children(system, "ColorLogicLightShow"))            // the registered Color Logic network light show controllers
-                        newParts.Add(buildLightShow(0, o, old));
+                foreach (var o in children(system, "ColorLogicLightShow"))                // the registered Color Logic network light show controllers
+                    newParts.Add(buildLightShow(0, o, old));
 
-                    foreach (var r in children(system, "Relay"))                          // the registered relays and valve actuators
-                        newParts.Add(buildRelay(0, r, old));
+                foreach (var r in children(system, "Relay"))                              // the registered relays and valve actuators
+                    newParts.Add(buildRelay(0, r, old));
 
-                    // Whole lists are swapped in at once, and all under devicesLock, so readers
-                    // taking the same lock never see a half-built tree.
-                    ctrl.pools = newPools;                                                // rebuild the array of pools in one go
+                // Whole lists are swapped in at once, and all under devicesLock, so readers
+                // taking the same lock never see a half-built tree.
+                ctrl.pools = newPools;                                                    // rebuild the array of pools in one go
 
-                    ctrl.parts = newParts;                                                // rebuild the controller's misfit parts array in one go
+                ctrl.parts = newParts;                                                    // rebuild the controller's misfit parts array in one go
 
-                    Controller.Name = Text(system, "Name") ?? Name;                      // use controller's public name in preference to the usual 'OmniLogic'
+                Controller.Name = Text(system, "Name") ?? Name;                          // use controller's public name in preference to the usual 'OmniLogic'
 
-                    // Firmware version comes from the telemetry's MSPSystem element and is empty
-                    // when absent.
-                    Controller.FirmwareVersion = all(Telemetry?.DocumentElement, "MSPSystem").FirstOrDefault()?.GetAttribute("MSPVersion") ?? string.Empty; // additional diagnostic
-                }
+                // Firmware version comes from the telemetry's MSPSystem element and is empty
+                // when absent.
+                Controller.FirmwareVersion = all(Telemetry?.DocumentElement, "MSPSystem").FirstOrDefault()?.GetAttribute("MSPVersion") ?? string.Empty; // additional diagnostic
             }
         }
 
