@@ -347,9 +347,9 @@ namespace SOLNOTEC.Devices
             ProcessResult(false);                                                         // failed to exchange with OmniLogic
         }
 
-        private void ProcessResult(bool b)                                                // process the success outcome - track and trigger 'station is online'
+        private void ProcessResult(bool success)                                          // process the success outcome - track and trigger 'station is online'
         {
-            if(b)
+            if(success)
             {
                 _tries = 0;
 
@@ -860,9 +860,9 @@ namespace SOLNOTEC.Devices
             return pp != null ? string.Join(";", pp.values.Select(v => $"{v.isAvailable}-{v.toJson()}")) : string.Empty;              // signature is all parts and their values
         }
 
-        private void UpdateAvailable(bool b)                                               // signal some update to the model
+        private void UpdateAvailable(bool available)                                       // signal some update to the model
         {
-            onConsole?.Invoke($"UpdateAvailable [{Address}] to {b}");
+            onConsole?.Invoke($"UpdateAvailable [{Address}] to {available}");
 
             lock (devicesLock)
             {
@@ -877,7 +877,7 @@ namespace SOLNOTEC.Devices
                     .Concat(ctrl.parts)
                     .Concat(ctrl.pools)
                     .Concat(ctrl.pools.SelectMany(p => p.Capabilities.pool.parts)))   // pool parts are parts of the pools as well as child objects
-                        any.isAvailable = b;                                              // set all items to available
+                        any.isAvailable = available;                                      // set all items to available
             }
         }
 
@@ -1229,8 +1229,8 @@ namespace SOLNOTEC.Devices
         /// The value is formatted with the invariant culture, so numbers never pick up local
         /// separators.
         /// </summary>
-        private static string[] ToPair(string n, string t, object v, string f = null) =>     // one request parameter: name, data type, value and extras
-            new string[] { n, t, Convert.ToString(v, CultureInfo.InvariantCulture), f };
+        private static string[] ToPair(string name, string dataType, object value, string extras = null) => // one request parameter: name, data type, value and extras
+            new string[] { name, dataType, Convert.ToString(value, CultureInfo.InvariantCulture), extras };
 
         /// <summary>
         /// pool goes into EquipmentID and equipment into SystemID. Every command is followed by a
